@@ -1,5 +1,10 @@
 namespace Selbebex.Core.Audio;
 
+/// <summary>
+/// The mic-check state: while "Listening" nothing registered yet, "Heard" a peak crossed the
+/// audibility threshold, "Silent" the pre-roll showed no signal at all, and "Broken" the capture
+/// device itself was unusable (blocked by privacy settings, or held exclusively by another app).
+/// </summary>
 public enum MicCheckState
 {
     Idle = 0,

@@ -224,15 +224,15 @@ public sealed class RecordingFlowCoordinator
                 dictationId,
                 transcribeOnly,
                 chunkTranscribe,
-                shutdownToken: _dictationCts.Token,
+                ct: _dictationCts.Token,
                 log: log);
 
             // A stop signal is a stop signal wherever it came from: the first one while Recording wins.
             manager.OnChunkStop = (kind, _) =>
             {
-                HandleStopSignal(kind == ChunkedDictationManager.StopKind.UserHotkey
-                    ? StopSignal.Hotkey
-                    : StopSignal.CloudBoundary);
+                HandleStopSignal(kind == ChunkedDictationManager.StopKind.Quota
+                    ? StopSignal.ChunkQuota
+                    : StopSignal.ChunkBudget);
             };
             manager.OnNoWordsWindow = () => HandleStopSignal(StopSignal.NoWords);
             _activeManager = manager;
@@ -735,9 +735,9 @@ public sealed class RecordingFlowCoordinator
     {
         _log?.Invoke($"flow_{op}_failed detail={ex.Detail}");
         SetPhase(FlowPhase.Idle);
-        // Unauthorized and SessionExpired go to sign-out instead of OnError; quota goes to the
+        // AuthError and MissingToken go to sign-out instead of OnError; quota goes to the
         // toast; everything else surfaces as an error.
-        if (ex.Kind is CloudErrorKind.Unauthorized or CloudErrorKind.SessionExpired)
+        if (ex.Kind is CloudErrorKind.AuthError or CloudErrorKind.MissingToken)
         {
             // Session is gone — sign in again.
             OnSessionSignedOut?.Invoke();

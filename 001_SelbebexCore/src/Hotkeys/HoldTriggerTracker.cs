@@ -1,7 +1,5 @@
 namespace Selbebex.Core.Hotkeys;
 
-public enum HoldEventKind { None, Started, Ended, Aborted }
-
 public readonly record struct HoldDecision(
     HoldEventKind Kind,
     bool Swallow = false,

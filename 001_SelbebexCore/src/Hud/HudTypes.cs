@@ -1,13 +1,5 @@
 namespace Selbebex.Core.Hud;
 
-public enum HudMode
-{
-    Hidden,
-    Recording,
-    Processing,
-    Notice,
-}
-
 /// <summary>
 /// DismissAfter is carried for whoever schedules DismissNotice; this type does not start a timer
 /// itself.

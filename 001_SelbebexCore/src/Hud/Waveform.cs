@@ -88,7 +88,7 @@ public static class Waveform
     }
 
     public static double Opacity(float level)
-        => AudioLevel.Classify(level) == AudioLevelKind.Silent ? OpacityLow : 1.0;
+        => AudioLevel.Classify(level) == AudioLevelZone.Quiet ? OpacityLow : 1.0;
 
     /// <summary>
     /// Three-tap blur [0.25, 0.5, 0.25] with edge clamping (design spec §4.7).

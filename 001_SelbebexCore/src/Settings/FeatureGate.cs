@@ -21,13 +21,13 @@ public static class FeatureGate
     }
 
     /// <summary>
-    /// Null means no tone is applied: plain transcription, the Default tone, or a plan without
+    /// Null means no tone is applied: plain transcription, the Preserve tone, or a plan without
     /// tone.
     /// </summary>
     public static Tone? EffectiveTone(OutputMode effectiveMode, Tone selected, MeEntitlements? entitlements)
     {
         if (effectiveMode == OutputMode.Transcribe) return null;
-        if (selected == Tone.Default) return null;
+        if (selected == Tone.Preserve) return null;
         if (entitlements is not null && !entitlements.ToneEnabled) return null;
         return selected;
     }
