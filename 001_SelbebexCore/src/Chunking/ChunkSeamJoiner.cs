@@ -222,7 +222,8 @@ public static class ChunkSeamJoiner
 
         // The word ends at the first whitespace, and trailing marks such as "," or "!" are removed
         // before the case checks.
-        var word = StripTrailingPunctuation(FirstWord(r));
+        var firstWord = FirstWord(r);
+        var word = StripTrailingPunctuation(firstWord);
         if (word.Length == 0)
         {
             return r;
@@ -253,8 +254,8 @@ public static class ChunkSeamJoiner
             && word == word.ToUpperInvariant()
             && word != word.ToLowerInvariant();
 
-        // A dot anywhere in the word keeps it, so "U.S" or "Ph.D" stay as written.
-        if (upperCount >= 2 || isAllCapsWord || word.Contains('.'))
+        // A dot anywhere in the word as it stands keeps it, so "Mr.", "U.S" or "Ph.D" stay as written.
+        if (upperCount >= 2 || isAllCapsWord || firstWord.Contains('.'))
         {
             return r;
         }

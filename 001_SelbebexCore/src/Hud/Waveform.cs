@@ -135,7 +135,7 @@ public static class Waveform
     public static double[] ThrobHeights(double seconds)
     {
         var heights = new double[BarCount];
-        const double center = BarCount / 2.0; // 5 — the exact middle bar
+        const double center = BarCount / 2; // 5 — the exact middle bar
         var phase = seconds / ThrobPeriodSeconds * 2 * Math.PI;
         for (var i = 0; i < BarCount; i++)
         {
@@ -177,7 +177,7 @@ public static class Waveform
         // baseline.
         var energy = seconds < 0.45 ? Smoothstep(seconds / 0.45) : 1 - Smoothstep((seconds - 0.45) / 0.7);
         var heights = new double[BarCount];
-        const double center = BarCount / 2.0;
+        const double center = BarCount / 2;
         for (var i = 0; i < BarCount; i++)
         {
             var d2 = (i - center) * (i - center);
