@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Http;
 using Velopack;
 using Selbebex.Core.Api;
 using Selbebex.Core.Audio;

@@ -122,11 +122,11 @@ internal sealed class HoldHotkeyMonitor : IDisposable
                 _log?.Invoke("hold_started");
                 HoldStarted?.Invoke();
                 break;
-            case HoldEventKind.Released:
+            case HoldEventKind.Ended:
                 _log?.Invoke("hold_released");
                 HoldEnded?.Invoke();
                 break;
-            case HoldEventKind.AbortedByCombo:
+            case HoldEventKind.Aborted:
                 _log?.Invoke("hold_aborted_combo");
                 HoldAborted?.Invoke();
                 break;

@@ -67,14 +67,14 @@ internal sealed class TextPaster
         // Decides from our text, what the clipboard holds now and the prior text; at most two
         // checks are made, 300 ms and then another 700 ms after the paste.
         RestoreAction action = ClipboardRestorePolicy.Decide(text, current, prior);
-        if (action == RestoreAction.LeaveAlone)
+        if (action == RestoreAction.LeaveTheirs)
         {
             // Someone else's text may be a late echo; take one more look before giving up.
             _log?.Invoke("restore_check current=" + DescribeOwnership(current, text) + " — recheck after echo delay");
             await Task.Delay(EchoRecheckDelay);
             current = await TryReadTextAsync();
             action = ClipboardRestorePolicy.Decide(text, current, prior);
-            if (action == RestoreAction.LeaveAlone)
+            if (action == RestoreAction.LeaveTheirs)
             {
                 _log?.Invoke("restore_recheck current=" + DescribeOwnership(current, text));
             }
@@ -84,11 +84,11 @@ internal sealed class TextPaster
         string restoreOutcome;
         switch (action)
         {
-            case RestoreAction.Restore:
+            case RestoreAction.RestorePrior:
                 // Restore is only reached with a prior text, so prior is not null here.
                 restoreOutcome = await TrySetTextAsync(prior!) ? "restored_prior" : "restore_failed_ours_left";
                 break;
-            case RestoreAction.NoPrior:
+            case RestoreAction.LeaveOurs:
                 restoreOutcome = "no_prior_text_ours_left";
                 break;
             default:

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Windows.Forms;
 using Selbebex.App.Audio;
 using Selbebex.App.Hub;
 using Selbebex.Core.Account;
@@ -48,6 +49,7 @@ internal sealed class TrayShell : IDisposable
     private readonly ILaunchAtLogin _launchAtLogin;
     private readonly WasapiTakeRecorder _recorder;
     private readonly OnboardingDemoClient _onboardingDemo;
+    private readonly Func<bool> _hasUsableSession;
 
     private string _chord = "";
     private bool _hotkeyRegistered;
@@ -102,7 +104,7 @@ internal sealed class TrayShell : IDisposable
         _log.Line($"settings: source={loaded.Source}{(loaded.Warning is null ? "" : $" ({loaded.Warning})")} path={DefaultSettingsPath}");
         // Defaults, or settings recovered from a fallback source, are written back at once so the
         // file exists from the next launch on.
-        if (loaded.Source != SettingsSource.File)
+        if (loaded.Source != SettingsSource.Loaded)
         {
             SettingsStore.Save(DefaultSettingsPath, _settings);
             _log.Line("settings: defaults written");
@@ -124,6 +126,7 @@ internal sealed class TrayShell : IDisposable
         _me = clients.Me;
         _vocab = new VocabularyStore(clients.Vocabulary, clients.HasUsableSession, _log.Line);
         _onboardingDemo = clients.OnboardingDemo;
+        _hasUsableSession = clients.HasUsableSession;
         _recorder = new WasapiTakeRecorder(_log.Line);
 
         _coordinator = new RecordingFlowCoordinator(
@@ -132,8 +135,8 @@ internal sealed class TrayShell : IDisposable
             (m4a, bucket, requestKey, dictationId, ct) => clients.Transcribe.TranscribeAsync(
                 m4a,
                 "take.m4a",
-                new TranscribeOptions(Bucket: bucket, RequestKey: requestKey, DictationId: dictationId),
-                cancellationToken: ct),
+                new TranscribeOptions(Language: InputLanguage(), AudioRmsBucket: bucket, RequestKey: requestKey, DictationId: dictationId),
+                ct: ct),
             (text, mode, source, target, dictationId, ct) => clients.Process.ProcessAsync(
                 text, mode, source, target, ToneWireValue(EffectiveTone()), dictationId, ct),
             // Entitlement gates are applied at process time, from the current settings and entitlements.
@@ -155,19 +158,20 @@ internal sealed class TrayShell : IDisposable
                     m4a,
                     $"chunk-{chunkIndex}.m4a",
                     new TranscribeOptions(
+                        Language: InputLanguage(),
                         RequestKey: $"{dictationId}-{chunkIndex}",
                         DictationId: dictationId,
                         ChunkIndex: chunkIndex),
                     onRetry: onRetry,
-                    deliveryBudget: deliveryBudget,
-                    cancellationToken: ct);
+                    deliveryBudgetOverride: deliveryBudget,
+                    ct: ct);
             });
 
         // The flow bar is a HUD surface: the flow phase projects through the one HUD state machine.
         _hudWindow = new HudWindow(_hud, _log.Line);
         // In hold-to-talk, releasing the trigger is the stop action, so the HUD cancel control is
         // suppressed.
-        _hudWindow.SuppressCancel = () => _settings.RecordingMode == RecordingMode.HoldToTalk;
+        _hudWindow.SuppressCancel = () => _settings.RecordingMode == RecordingMode.Hold;
         _hudWindow.PlacementProvider = () => _settings.HudPlacement;
         _recorder.LevelReady += _hudWindow.PushLevel;
         _hudWindow.OnCancel = () =>
@@ -184,7 +188,7 @@ internal sealed class TrayShell : IDisposable
         // Delivery is fire-and-forget. DeliverAsync catches its own paste failures, so a faulted
         // task is not left unobserved.
         _coordinator.OnDeliver = text => _ = DeliverAsync(text);
-        _coordinator.OnError = (op, detail) => Notify($"Dictation failed at {op}: {detail}", NoticeSeverity.Error, 6, NoticeMotion.ErrorShake);
+        _coordinator.OnError = (op, detail) => Notify($"Dictation failed at {op}: {detail}", NoticeSeverity.Error, 6, NoticeMotion.ErrorGlitch);
         _coordinator.OnSilenceSkipped = () => Notify("Silent take — nothing was sent.");
         _coordinator.OnDeliveredPartial = reason => Notify(reason == "budget"
             ? "The service hit its daily limit — pasted what was transcribed before the stop."
@@ -198,7 +202,7 @@ internal sealed class TrayShell : IDisposable
             // The reset time is shown in local time. When the service gives no reset time, the
             // notice omits the sentence.
             var reset = resetsAt is { } d ? $" Resets {d.ToLocalTime():g}." : "";
-            Notify($"Weekly word quota reached.{reset}", NoticeSeverity.Warning, 6, NoticeMotion.QuotaShimmer);
+            Notify($"Weekly word quota reached.{reset}", NoticeSeverity.Warning, 6, NoticeMotion.QuotaDance);
         };
         // 401 on the data plane: the session is gone — clear the account state and ask for a new sign-in.
         _coordinator.OnSessionSignedOut = () =>
@@ -245,8 +249,9 @@ internal sealed class TrayShell : IDisposable
             HoldAborted = () =>
             {
                 if (_panel?.TryHandleOnboardingHotkey() == true) return;
-                // Aborting a hold cancels the take instead of stopping it, so nothing is sent.
-                _coordinator.CancelActive();
+                // Aborting a hold cancels the take it started instead of stopping it, so nothing is
+                // sent; a previous take still Processing is left to finish.
+                if (_coordinator.Phase == FlowPhase.Recording) _coordinator.CancelActive();
             },
         };
 
@@ -255,9 +260,9 @@ internal sealed class TrayShell : IDisposable
             Enabled = auth is not null,
         };
 
-        _modeTranscribe = new ToolStripMenuItem("Raw transcript", null, (_, _) => SetOutputMode(OutputMode.RawTranscription));
-        _modeCleanup = new ToolStripMenuItem("Cleaned", null, (_, _) => SetOutputMode(OutputMode.CleanupDictation));
-        _modeTranslate = new ToolStripMenuItem("Translate", null, (_, _) => SetOutputMode(OutputMode.TranslateDictation));
+        _modeTranscribe = new ToolStripMenuItem("Raw transcript", null, (_, _) => SetOutputMode(OutputMode.Transcribe));
+        _modeCleanup = new ToolStripMenuItem("Cleaned", null, (_, _) => SetOutputMode(OutputMode.Cleanup));
+        _modeTranslate = new ToolStripMenuItem("Translate", null, (_, _) => SetOutputMode(OutputMode.Translation));
         var modeRoot = new ToolStripMenuItem("Output mode");
         modeRoot.DropDownItems.Add(_modeTranscribe);
         modeRoot.DropDownItems.Add(_modeCleanup);
@@ -364,7 +369,7 @@ internal sealed class TrayShell : IDisposable
                 }
                 else
                 {
-                    Notify("Pasting failed — the text is on your clipboard, press Ctrl+V.", NoticeSeverity.Warning, 6, NoticeMotion.SadHop);
+                    Notify("Pasting failed — the text is on your clipboard, press Ctrl+V.", NoticeSeverity.Warning, 6, NoticeMotion.SavedBreath);
                 }
             }
         }
@@ -382,6 +387,10 @@ internal sealed class TrayShell : IDisposable
         => _hud.ShowNotice(new HudNotice(text, severity, TimeSpan.FromSeconds(dismissAfterSeconds), motion));
 
     // MARK: settings + output modes
+
+    /// <summary>The input language the user picked for the effective output mode; null = auto-detect.</summary>
+    private string? InputLanguage() => LanguagePolicy.InputFor(
+        _settings, FeatureGate.EffectiveOutputMode(_settings.OutputMode, Entitlements));
 
     /// <summary>The effective tone under the current entitlements — the flow's tone provider.</summary>
     private Tone? EffectiveTone() => FeatureGate.EffectiveTone(
@@ -427,7 +436,7 @@ internal sealed class TrayShell : IDisposable
     /// <summary>Installs exactly one trigger: the hold monitor or the registered tap hotkey.</summary>
     private void ApplyHotkeyMode()
     {
-        var isHold = _settings.RecordingMode == RecordingMode.HoldToTalk;
+        var isHold = _settings.RecordingMode == RecordingMode.Hold;
         if (isHold)
         {
             // Only one trigger is installed at a time. Leaving both installed would make one key
@@ -463,7 +472,7 @@ internal sealed class TrayShell : IDisposable
         // Visibility follows the effective mode, not the stored one. A stored Translate mode that
         // the entitlements downgrade hides the menu.
         var mode = FeatureGate.EffectiveOutputMode(_settings.OutputMode, Entitlements);
-        _targetMenu.Visible = mode == OutputMode.TranslateDictation;
+        _targetMenu.Visible = mode == OutputMode.Translation;
         if (!_targetMenu.Visible) return;
         // The items are rebuilt on each update so the check mark follows the persisted list and
         // its current target.
@@ -487,9 +496,9 @@ internal sealed class TrayShell : IDisposable
     private void UpdateModeChecks()
     {
         var effective = FeatureGate.EffectiveOutputMode(_settings.OutputMode, Entitlements);
-        _modeTranscribe.Checked = effective == OutputMode.RawTranscription;
-        _modeCleanup.Checked = effective == OutputMode.CleanupDictation;
-        _modeTranslate.Checked = effective == OutputMode.TranslateDictation;
+        _modeTranscribe.Checked = effective == OutputMode.Transcribe;
+        _modeCleanup.Checked = effective == OutputMode.Cleanup;
+        _modeTranslate.Checked = effective == OutputMode.Translation;
         // With no account snapshot yet, Translate stays enabled. It is greyed out only when the
         // entitlements explicitly disable it.
         _modeTranslate.Enabled = Entitlements?.TranslationEnabled ?? true;
@@ -548,6 +557,8 @@ internal sealed class TrayShell : IDisposable
     private void OnPanelSignedIn()
     {
         _log.Line("signed in");
+        // The previous account is erased before the new one hydrates.
+        _account.Clear();
         _ = _account.RefreshAsync();
         // The vocabulary is cleared before the refresh so the newly signed-in account loads its
         // own list.
@@ -566,25 +577,25 @@ internal sealed class TrayShell : IDisposable
                 _account,
                 _billing,
                 _vocab,
-                hasUsableSession: () => _auth?.HasSession() == true,
+                isSignedIn: _hasUsableSession,
                 auth: _auth,
                 getSettings: () => _settings,
                 applySettings: ApplySettings,
                 env: _env,
                 hotkeyRegistered: () => _hotkeyRegistered,
-                quit: () => _app.Shutdown(),
-                tryRebindHotkey: RebindHotkey,
+                onQuit: () => _app.Shutdown(),
+                rebindHotkey: RebindHotkey,
                 launchAtLogin: _launchAtLogin,
                 recorder: _recorder,
                 hud: _hud,
                 onboardingDemo: _onboardingDemo,
-                currentPhase: () => _coordinator.Phase,
-                toggleRecording: ToggleSignInOut,
+                coordinatorPhase: () => _coordinator.Phase,
+                onSignOut: ToggleSignInOut,
                 log: _log.Line,
-                suspendHotkey: SuspendHotkeyForCapture,
-                resumeHotkey: ResumeHotkeyAfterCapture,
-                tryArmHoldTrigger: RebindHoldTrigger,
-                deleteAccount: DeleteAccountAsync);
+                hotkeyCaptureSuspend: SuspendHotkeyForCapture,
+                hotkeyCaptureResume: ResumeHotkeyAfterCapture,
+                rebindHold: RebindHoldTrigger,
+                onDeleteAccount: DeleteAccountAsync);
             _panel.SignedIn += OnPanelSignedIn;
         }
         _panel.Present();

@@ -1,3 +1,4 @@
+using System.IO;
 using NAudio.MediaFoundation;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;

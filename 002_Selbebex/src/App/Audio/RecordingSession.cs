@@ -359,7 +359,7 @@ public sealed class RecordingSession
             var trailing = trailingPcm.Length == 0
                 ? null
                 : new PcmSegment(trailingPcm, _targetSampleRate, _segmentIndex, trailingDurationMs,
-                                 CutReason.ActivationLost);
+                                 CutReason.End);
             _log?.Invoke($"chunk_trailing index={_segmentIndex} durationMs={trailingDurationMs} pcmBytes={trailingPcm.Length}");
             return new ChunkedStop(true, null, metrics, true, trailing, Array.Empty<byte>(), _targetSampleRate);
         }

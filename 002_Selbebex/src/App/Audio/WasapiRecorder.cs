@@ -51,7 +51,7 @@ public static class WasapiRecorder
     // return the take plus metrics. Blocking; call off the UI thread.
     public static CaptureResult Capture(TimeSpan duration, int targetSampleRate = 16000)
     {
-        var session = RecordingSession.Start(targetSampleRate, singleTake: false);
+        var session = RecordingSession.Start(targetSampleRate, enableChunking: false);
         // On a start failure no audio exists; the result carries empty PCM and a rate of 0.
         if (session.StartFailure != null)
             return new CaptureResult(false, session.StartFailure, session.DeviceName, session.DeviceMixFormat, TakeMetrics.Empty, Array.Empty<byte>(), 0);
@@ -175,8 +175,8 @@ public sealed class WasapiTakeRecorder : ITakeRecorder
 
     public ITakeSession Start()
     {
-        // Single-take keeps capturing after final silence until Stop.
-        var session = RecordingSession.Start(16000, singleTake: true, log: log);
+        // Chunking is on: the flow stops every take through StopChunkedAsync.
+        var session = RecordingSession.Start(16000, enableChunking: true, log: log);
         // Forwards levels from the session's capture thread; subscribers must marshal to the UI
         // themselves.
         session.OnLevel += level => LevelReady?.Invoke(level);

@@ -39,7 +39,7 @@ internal static class Chrome
         };
     }
 
-    public static TextBlock Text(string text, Brush brush, double size, FontWeight? weight = null) => new()
+    public static TextBlock Text(string text, Brush brush, double size = 13, FontWeight? weight = null) => new()
     {
         Text = text,
         Foreground = brush,

@@ -227,7 +227,7 @@ internal sealed class AccountSectionView : IHubSection, IDisposable
 
         // The current success flag is passed in so the block stays visible to show the success
         // card. Otherwise a plan change caused by the redeem could hide the block.
-        if (PlanPresenter.ShouldShowGiftRow(_store.Snapshot, _gift.State.Status == GiftStatus.Success))
+        if (PlanPresenter.ShouldShowGiftRow(_store.Snapshot, _gift.State.Status == GiftStatus.Succeeded))
         {
             // Syncing the gift controls before attaching means the block never shows a state left
             // over from an earlier render.
@@ -254,7 +254,7 @@ internal sealed class AccountSectionView : IHubSection, IDisposable
 
     private void RenderGift()
     {
-        var redeeming = _gift.State.Status == GiftStatus.Loading;
+        var redeeming = _gift.State.Status == GiftStatus.Redeeming;
         _redeem.Content = redeeming ? "Redeeming…" : "Redeem";
         // The code is trimmed here, so a whitespace-only code such as "   " keeps Redeem disabled.
         // The placeholder uses the untrimmed length, so that same text still hides the
@@ -262,12 +262,12 @@ internal sealed class AccountSectionView : IHubSection, IDisposable
         _redeem.IsEnabled = !redeeming && _code.Text.Trim().Length > 0;
         _giftPlaceholder.Visibility = _code.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         // An error with no message shows an empty line rather than null text.
-        _giftError.Text = _gift.State.Status == GiftStatus.Error ? _gift.State.Message ?? "" : "";
-        _giftError.Visibility = _gift.State.Status == GiftStatus.Error ? Visibility.Visible : Visibility.Collapsed;
+        _giftError.Text = _gift.State.Status == GiftStatus.Failed ? _gift.State.Message ?? "" : "";
+        _giftError.Visibility = _gift.State.Status == GiftStatus.Failed ? Visibility.Visible : Visibility.Collapsed;
 
         // Success with no payload falls through to the field-row branch, so the card is only shown
         // when there is something to put in it.
-        if (_gift.State.Status == GiftStatus.Success && _gift.State.Success is { } ok)
+        if (_gift.State.Status == GiftStatus.Succeeded && _gift.State.Success is { } ok)
         {
             _giftCardTitle.Text = $"{ok.CampaignName} applied";
             _giftCardLine.Text = GiftCopy.SuccessLine(ok);

@@ -83,16 +83,16 @@ sealed class CompanionPanelWindow : Window
             [HubSection.Plan] = new PlanSectionView(account, billing, log),
             [HubSection.Settings] = new SettingsSectionView(
                 getSettings, applySettings, rebindHotkey, launchAtLogin, env,
-                showFirstRun: ShowFirstRunAgain,
+                showFirstRunAgain: ShowFirstRunAgain,
                 account: account, isSignedIn: isSignedIn,
-                signedIn: signedIn, refreshMode: () => RenderPhase(), onSignOut: onSignOut,
+                authAvailable: signedIn, onSignIn: () => RenderPhase(), onSignOut: onSignOut,
                 gift: gift ?? new GiftRedeemer(
                     (code, ct) => billing.RedeemGiftAsync(code, ct),
                     () => account.RefreshAsync(),
                     log),
                 log: log,
-                holdCaptureSuspend: hotkeyCaptureSuspend,
-                holdCaptureResume: hotkeyCaptureResume,
+                hotkeyCaptureSuspend: hotkeyCaptureSuspend,
+                hotkeyCaptureResume: hotkeyCaptureResume,
                 rebindHold: rebindHold,
                 onDeleteAccount: onDeleteAccount),
         };
@@ -111,7 +111,7 @@ sealed class CompanionPanelWindow : Window
         _onboarding = new OnboardingCardView(getSettings, applySettings,
             recorder, hud, onboardingDemo, coordinatorPhase,
             rebindHotkey, hotkeyRegistered(), () => { },
-            log: log, holdCaptureSuspend: hotkeyCaptureSuspend, holdCaptureResume: hotkeyCaptureResume,
+            log: log, hotkeyCaptureSuspend: hotkeyCaptureSuspend, hotkeyCaptureResume: hotkeyCaptureResume,
             rebindHold: rebindHold);
         // Clearing the force flag before RenderPhase lets the completed settings decide the phase;
         // otherwise the flag would keep onboarding on screen.
@@ -225,7 +225,7 @@ sealed class CompanionPanelWindow : Window
 
     private void ShowFirstRunAgain()
     {
-        _applySettings(_getSettings() with { OnboardingStep = OnboardingStep.Welcome });
+        _applySettings(_getSettings() with { OnboardingStep = OnboardingStep.Mic });
         _forceOnboarding = true;
         RenderPhase();
     }

@@ -399,7 +399,7 @@ internal sealed class OnboardingCardView : IDisposable
         _body.Children.Add(Spacer(28));
         // Stalled and NoInput share the failure panel, and only the body copy differs. The busy
         // copy wins over both because _micBusy is checked first.
-        if (state is MicCheckState.Stalled or MicCheckState.NoInput)
+        if (state is MicCheckState.Silent or MicCheckState.Broken)
         {
             _body.Children.Add(PermIcon("\uE720"));
             _body.Children.Add(Spacer(22));
@@ -407,7 +407,7 @@ internal sealed class OnboardingCardView : IDisposable
             _body.Children.Add(Spacer(12));
             _body.Children.Add(StepBody(_micBusy
                 ? "Selbebex is already recording something else right now."
-                : state == MicCheckState.NoInput
+                : state == MicCheckState.Broken
                     ? "We couldn't open a microphone — no input device answered. Two things to check."
                     : "The microphone is running but nothing is coming through. Two things to check."));
             _body.Children.Add(Spacer(18));
@@ -435,7 +435,7 @@ internal sealed class OnboardingCardView : IDisposable
         _body.Children.Add(Spacer(12));
         // Continue is enabled only after the check passes. Skip is always available, and both go
         // through Advance.
-        var passed = state == MicCheckState.Passed;
+        var passed = state == MicCheckState.Heard;
         _body.Children.Add(StatusRow(passed ? "We can hear you" : "Say something — we're listening", passed));
         _body.Children.Add(Spacer(22));
         _body.Children.Add(ActionsRow(
@@ -492,7 +492,7 @@ internal sealed class OnboardingCardView : IDisposable
     /// <summary>True when recording is set to hold-to-talk, read from
     /// whatever sits in settings right now.</summary>
     private bool HoldMode =>
-        _getSettings().RecordingMode == RecordingMode.HoldToTalk;
+        _getSettings().RecordingMode == RecordingMode.Hold;
 
     private void RenderShortcutStep()
     {
@@ -619,7 +619,7 @@ internal sealed class OnboardingCardView : IDisposable
             RenderDemoStep();
             return;
         }
-        _hud.OnPhase(FlowPhase.Listening);
+        _hud.OnPhase(FlowPhase.Recording);
         RenderDemoStep();
     }
 
@@ -637,7 +637,7 @@ internal sealed class OnboardingCardView : IDisposable
             return;
         // The HUD shows Transcribing only while the take is being stopped; it returns to Idle
         // before encoding and upload.
-        _hud.OnPhase(FlowPhase.Transcribing);
+        _hud.OnPhase(FlowPhase.Processing);
         RecordedTake take;
         try
         {
@@ -688,7 +688,7 @@ internal sealed class OnboardingCardView : IDisposable
             _demoText = result.Text;
             _demoState = DemoState.Result;
         }
-        catch (CloudException ex) when (ex.Kind == CloudErrorKind.DailyLimit)
+        catch (CloudException ex) when (ex.Kind == CloudErrorKind.OnboardingDemoExhausted)
         {
             _demoState = DemoState.Exhausted;
         }

@@ -27,8 +27,8 @@ namespace Selbebex.App.Hub;
 /// </summary>
 internal sealed class OverviewPanelView : IDisposable
 {
-    private static readonly Selbebex.Core.Settings.OutputMode[] Modes = { Selbebex.Core.Settings.OutputMode.Raw, Selbebex.Core.Settings.OutputMode.Cleanup, Selbebex.Core.Settings.OutputMode.Translate };
-    private static readonly Tone[] Tones = { Tone.Original, Tone.Casual, Tone.Neutral, Tone.Formal };
+    private static readonly Selbebex.Core.Settings.OutputMode[] Modes = { Selbebex.Core.Settings.OutputMode.Transcribe, Selbebex.Core.Settings.OutputMode.Cleanup, Selbebex.Core.Settings.OutputMode.Translation };
+    private static readonly Tone[] Tones = { Tone.Preserve, Tone.Casual, Tone.Neutral, Tone.Formal };
 
     private readonly Func<AppSettings> _getSettings;
     private readonly Action<AppSettings> _applySettings;
@@ -200,18 +200,18 @@ internal sealed class OverviewPanelView : IDisposable
         // changing the mode.
         _modeRow.Paint(
             Array.IndexOf(Modes, effectiveMode),
-            i => Modes[i] != Selbebex.Core.Settings.OutputMode.Translate || translationAllowed,
+            i => Modes[i] != Selbebex.Core.Settings.OutputMode.Translation || translationAllowed,
             () => _openDetail(HubSection.Plan));
 
         _languageRow.Render(settings, effectiveMode);
 
         // Raw output has no tone, so the pill shows Original and is disabled whatever tone is
         // stored; the stored tone is left untouched for when the mode changes back.
-        var toneLocked = effectiveMode == Selbebex.Core.Settings.OutputMode.Raw;
-        var tone = toneLocked ? Tone.Original : settings.Tone;
+        var toneLocked = effectiveMode == Selbebex.Core.Settings.OutputMode.Transcribe;
+        var tone = toneLocked ? Tone.Preserve : settings.Tone;
         _tonePill.Set(ToneLabel(tone), toneLocked);
 
-        var holdMode = settings.RecordingMode == RecordingMode.HoldToTalk;
+        var holdMode = settings.RecordingMode == RecordingMode.Hold;
         var chord = holdMode
             ? HotkeyChord.DescribeHold(settings.HoldHotkeyModifiers, settings.HoldHotkeyVirtualKey)
             : HotkeyChord.Describe(settings.HotkeyModifiers, settings.HotkeyVirtualKey);
@@ -346,12 +346,12 @@ internal sealed class OverviewPanelView : IDisposable
         var rows = new List<HubMenuRow>();
         foreach (var tone in Tones)
         {
-            var locked = !toneAllowed && tone != Tone.Original;
+            var locked = !toneAllowed && tone != Tone.Preserve;
             var picked = tone;
             rows.Add(HubMenuRow.Option(
                 ToneLabel(tone), settings.Tone == tone,
                 locked ? () => _openDetail(HubSection.Plan) : () => Apply(_getSettings() with { Tone = picked }),
-                dimmed: locked));
+                isLocked: locked));
         }
         return rows;
     }
@@ -425,7 +425,7 @@ internal sealed class OverviewPanelView : IDisposable
     private static TextBlock BuildChordHint(RecordingMode mode, string chord)
     {
         var text = Chrome.Mono("", Tokens.Brushes.Tx2, 13);
-        text.Inlines.Add(new Run((mode == RecordingMode.HoldToTalk ? "HOLD" : "TOGGLE") + " · "));
+        text.Inlines.Add(new Run((mode == RecordingMode.Hold ? "HOLD" : "TOGGLE") + " · "));
         text.Inlines.Add(new Run(chord) { Foreground = Tokens.Brushes.Tx1, FontWeight = FontWeights.Medium });
         text.Inlines.Add(new Run(" to dictate"));
         return text;
@@ -466,15 +466,15 @@ internal sealed class OverviewPanelView : IDisposable
 
     private static string ModeLabel(Selbebex.Core.Settings.OutputMode mode) => mode switch
     {
-        Selbebex.Core.Settings.OutputMode.Raw => "Raw",
+        Selbebex.Core.Settings.OutputMode.Transcribe => "Raw",
         Selbebex.Core.Settings.OutputMode.Cleanup => "Clean-up",
-        Selbebex.Core.Settings.OutputMode.Translate => "Translate",
+        Selbebex.Core.Settings.OutputMode.Translation => "Translate",
         _ => mode.ToString(),
     };
 
     private static string ToneLabel(Tone tone) => tone switch
     {
-        Tone.Original => "Original",
+        Tone.Preserve => "Original",
         Tone.Casual => "Casual",
         Tone.Neutral => "Neutral",
         Tone.Formal => "Formal",
@@ -751,7 +751,7 @@ internal sealed class OverviewPanelView : IDisposable
 
         public void Render(AppSettings settings, Selbebex.Core.Settings.OutputMode mode)
         {
-            var translating = mode == Selbebex.Core.Settings.OutputMode.Translate;
+            var translating = mode == Selbebex.Core.Settings.OutputMode.Translation;
             _input.Root.Visibility = translating ? Visibility.Collapsed : Visibility.Visible;
             _pair.Visibility = translating ? Visibility.Visible : Visibility.Collapsed;
             if (translating)
@@ -1063,7 +1063,7 @@ internal sealed class OverviewPanelView : IDisposable
                 ? (Brush)Tokens.Gradients.FillBarRec
                 : Tokens.Gradients.FillBar;
 
-            _unlimited.Visibility = state == UsageHeroState.Unlimited ? Visibility.Visible : Visibility.Collapsed;
+            _unlimited.Visibility = state == UsageHeroState.Pro ? Visibility.Visible : Visibility.Collapsed;
             _cta.Visibility = state == UsageHeroState.Exhausted ? Visibility.Visible : Visibility.Collapsed;
         }
 
@@ -1072,7 +1072,7 @@ internal sealed class OverviewPanelView : IDisposable
             (var top, var bottom) = state switch
             {
                 UsageHeroState.Exhausted => ((Brush)Tokens.Gradients.GlowExhaustedRec, (Brush)Tokens.Gradients.GlowExhaustedAmber),
-                UsageHeroState.Unlimited => ((Brush)Tokens.Gradients.GlowProBlue, (Brush)Tokens.Gradients.GlowProCyan),
+                UsageHeroState.Pro => ((Brush)Tokens.Gradients.GlowProBlue, (Brush)Tokens.Gradients.GlowProCyan),
                 _ => ((Brush)Tokens.Gradients.GlowFreeViolet, (Brush)Tokens.Gradients.GlowFreeCyan),
             };
             _glow1.Background = top;

@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Selbebex.App.DesignSystem;
-using Selbebex.App.DesignSystem.Tokens;
+using static Selbebex.App.DesignSystem.Tokens;
 
 namespace Selbebex.App.Hub;
 

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Selbebex.App.DesignSystem;
-using Selbebex.App.DesignSystem.Tokens;
+using static Selbebex.App.DesignSystem.Tokens;
 using Selbebex.Core.Account;
 using Selbebex.Core.Api;
 
@@ -210,7 +210,7 @@ internal sealed class PlanSectionView : IHubSection, IDisposable
             case PlanPresenter.PlanAction.Upgrade:
                 AddButton(Chrome.Cta(PlanPresenter.UpgradeCta(s)), b => UpgradeAsync(b));
                 break;
-            case PlanPresenter.PlanAction.CancelAtPeriodEnd:
+            case PlanPresenter.PlanAction.ManageAndCancel:
                 AddButton(Chrome.SecondaryButton("Manage payment method"), b => PortalAsync(b));
                 AddButton(Chrome.GhostButton("Cancel subscription"), _ =>
                 {
@@ -223,7 +223,7 @@ internal sealed class PlanSectionView : IHubSection, IDisposable
             case PlanPresenter.PlanAction.Resume:
                 AddButton(Chrome.Cta("Resume subscription"), b => ResumeAsync(b));
                 break;
-            case PlanPresenter.PlanAction.FixPayment:
+            case PlanPresenter.PlanAction.UpdatePayment:
                 AddButton(Chrome.Cta("Update payment method"), b => PortalAsync(b));
                 break;
         }
@@ -335,7 +335,7 @@ internal sealed class PlanSectionView : IHubSection, IDisposable
             var url = await _billing.PortalUrlAsync();
             OpenInBrowser(url, "portal");
         }
-        catch (CloudException ex) when (ex.Kind == CloudErrorKind.Http && ex.StatusCode == 404)
+        catch (CloudException ex) when (ex.Kind == CloudErrorKind.UnexpectedStatus && ex.StatusCode == 404)
         {
             // Nothing to manage for this account: show the not-cancelable note instead of an error.
             _log("billing_portal_unavailable " + ex.Detail);
@@ -365,7 +365,7 @@ internal sealed class PlanSectionView : IHubSection, IDisposable
             await _store.RefreshAsync();
             Render();
         }
-        catch (CloudException ex) when (ex.Kind == CloudErrorKind.Http && ex.StatusCode == 422)
+        catch (CloudException ex) when (ex.Kind == CloudErrorKind.UnexpectedStatus && ex.StatusCode == 422)
         {
             // Backend says this account cannot self-cancel.
             _log("billing_cancel_not_cancelable " + ex.Detail);
@@ -394,7 +394,7 @@ internal sealed class PlanSectionView : IHubSection, IDisposable
             await _store.RefreshAsync();
             Render();
         }
-        catch (CloudException ex) when (ex.Kind == CloudErrorKind.Http && ex.StatusCode == 422)
+        catch (CloudException ex) when (ex.Kind == CloudErrorKind.UnexpectedStatus && ex.StatusCode == 422)
         {
             // Backend says this account cannot self-modify.
             _log("billing_resume_not_cancelable " + ex.Detail);
@@ -429,8 +429,8 @@ internal sealed class PlanSectionView : IHubSection, IDisposable
 
     private static string StatusFor(CloudException ex, string fallback) => ex?.Kind switch
     {
-        CloudErrorKind.Transport => "Network error — check your connection and try again.",
-        CloudErrorKind.Unauthorized or CloudErrorKind.Forbidden =>
+        CloudErrorKind.Network => "Network error — check your connection and try again.",
+        CloudErrorKind.AuthError or CloudErrorKind.MissingToken =>
             "Your session expired — sign in again from the Account section.",
         _ => fallback,
     };

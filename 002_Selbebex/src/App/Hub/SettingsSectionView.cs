@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Selbebex.App.DesignSystem;
-using Selbebex.App.DesignSystem.Tokens;
+using static Selbebex.App.DesignSystem.Tokens;
 using Selbebex.Core.Account;
 using Selbebex.Core.Hotkeys;
 using Selbebex.Core.Settings;
@@ -46,7 +46,7 @@ internal sealed class SettingsSectionView : IHubSection, IDisposable
     private readonly SettingsSegment _tabs;
     private readonly FrameworkElement _dictationTab;
     private readonly FrameworkElement _generalTab;
-    private readonly FrameworkElement _accountTab;
+    private readonly UIElement _accountTab;
     private readonly ContentControl _body = new();
     private readonly StackPanel _root = new();
     private int _tab;
@@ -63,10 +63,10 @@ internal sealed class SettingsSectionView : IHubSection, IDisposable
         _launchAtLogin = launchAtLogin;
         _env = env;
 
-        _holdRow = new ActivationRow("Hold", () => SelectMode(RecordingMode.PushToTalk),
-            () => BeginCaptureFor(RecordingMode.PushToTalk));
-        _toggleRow = new ActivationRow("Toggle", () => SelectMode(RecordingMode.ToggleToTalk),
-            () => BeginCaptureFor(RecordingMode.ToggleToTalk));
+        _holdRow = new ActivationRow("Hold", () => SelectMode(RecordingMode.Hold),
+            () => BeginCaptureFor(RecordingMode.Hold));
+        _toggleRow = new ActivationRow("Toggle", () => SelectMode(RecordingMode.Toggle),
+            () => BeginCaptureFor(RecordingMode.Toggle));
         _nearCursorCard = new HudPlacementCard(HudPlacement.NearCursor, "Near cursor",
             () => Apply(_getSettings() with { HudPlacement = HudPlacement.NearCursor }));
         _bottomCenterCard = new HudPlacementCard(HudPlacement.BottomCenter, "Bottom center",
@@ -75,7 +75,7 @@ internal sealed class SettingsSectionView : IHubSection, IDisposable
         // The predicate is read live, so the capture control sees the current mode at the moment a
         // chord arrives, not the mode at construction.
         _capture = new HotkeyCaptureControl(_root, rebindHotkey, log, hotkeyCaptureSuspend, hotkeyCaptureResume,
-            () => _getSettings().RecordingMode == RecordingMode.PushToTalk, rebindHold);
+            () => _getSettings().RecordingMode == RecordingMode.Hold, rebindHold);
         // The status message stays in the shared note under the rows. Render leaves the note alone
         // while a capture is active.
         _capture.StatusChanged += (message, isError) =>
@@ -91,7 +91,7 @@ internal sealed class SettingsSectionView : IHubSection, IDisposable
         _capture.Captured += (modifiers, vk) =>
         {
             // Rebinds the mode whose row you pressed, so that chord stays that mode's.
-            var next = _getSettings().RecordingMode == RecordingMode.PushToTalk
+            var next = _getSettings().RecordingMode == RecordingMode.Hold
                 ? _getSettings() with { HoldHotkeyVirtualKey = vk, HoldHotkeyModifiers = modifiers }
                 : _getSettings() with { HotkeyVirtualKey = vk, HotkeyModifiers = modifiers };
             Apply(next);
@@ -272,16 +272,16 @@ internal sealed class SettingsSectionView : IHubSection, IDisposable
     public void Render()
     {
         var s = _getSettings();
-        var holdActive = s.RecordingMode == RecordingMode.PushToTalk;
+        var holdActive = s.RecordingMode == RecordingMode.Hold;
 
         // Walk each chord out with its modifiers as keycaps and its key as the wider
         // confirming cap, matching the design presets. Let the core build the
         // strings rather than guessing modifier precedence here.
-        var (holdMods, holdKey) = ChordParts(RecordingMode.PushToTalk, s);
-        var (toggleMods, toggleKey) = ChordParts(RecordingMode.ToggleToTalk, s);
+        var (holdMods, holdKey) = ChordParts(RecordingMode.Hold, s);
+        var (toggleMods, toggleKey) = ChordParts(RecordingMode.Toggle, s);
 
-        _holdRow.Render(holdActive, holdMods, holdKey, _capturingMode == RecordingMode.PushToTalk);
-        _toggleRow.Render(!holdActive, toggleMods, toggleKey, _capturingMode == RecordingMode.ToggleToTalk);
+        _holdRow.Render(holdActive, holdMods, holdKey, _capturingMode == RecordingMode.Hold);
+        _toggleRow.Render(!holdActive, toggleMods, toggleKey, _capturingMode == RecordingMode.Toggle);
         _nearCursorCard.Set(s.HudPlacement == HudPlacement.NearCursor);
         _bottomCenterCard.Set(s.HudPlacement == HudPlacement.BottomCenter);
         // The switch reflects the real startup entry, not a stored setting. After a failed
@@ -302,7 +302,7 @@ internal sealed class SettingsSectionView : IHubSection, IDisposable
     /// modifier as its key; a hold chord without a key has no key cap.</summary>
     private static (IReadOnlyList<string> Mods, string? Key) ChordParts(RecordingMode mode, AppSettings s)
     {
-        if (mode == RecordingMode.ToggleToTalk)
+        if (mode == RecordingMode.Toggle)
         {
             var chord = HotkeyChord.Parts(s.HotkeyModifiers, s.HotkeyVirtualKey);
             // The last part is taken as the key and the rest as modifiers. For example, parts of

@@ -20,7 +20,7 @@ namespace Selbebex.App.Hub;
 /// SSO row and email field) and returning (email remembered): one
 /// CTA plus a "Use a different account" link. After sending the code
 /// the same card becomes the 6-digit code entry
-/// (<see cref="SignInStage.EnterCode"/>): six centered boxes,
+/// (<see cref="SignInStage.Code"/>): six centered boxes,
 /// autofocus, Resend with a countdown. The remembered email lives in
 /// local settings, NEVER in the UI-settings repo.</summary>
 internal sealed class SignInCardView : IDisposable
@@ -86,13 +86,13 @@ internal sealed class SignInCardView : IDisposable
         _stage = SignInFlow.Stage(remembered, _pendingCodeEmail);
         // On the code stage the pending target wins over the remembered email, because
         // verification must use the address the code was actually sent to.
-        _email = _stage == SignInStage.EnterCode
+        _email = _stage == SignInStage.Code
             ? _pendingCodeEmail ?? ""
             : remembered ?? "";
         _busy = false;
         // Status and rejection state survive a reshow only on the code stage, so an error such as
         // a rate-limit note stays visible; other stages start clean.
-        if (_stage != SignInStage.EnterCode)
+        if (_stage != SignInStage.Code)
         {
             _statusText = "";
             _statusIsError = false;
@@ -120,9 +120,9 @@ internal sealed class SignInCardView : IDisposable
         _body.Children.Clear();
         switch (_stage)
         {
-            case SignInStage.ColdStart: RenderCold(); break;
-            case SignInStage.ReturningUser: RenderReturning(); break;
-            case SignInStage.EnterCode: RenderCode(); break;
+            case SignInStage.EmailCold: RenderCold(); break;
+            case SignInStage.EmailReturning: RenderReturning(); break;
+            case SignInStage.Code: RenderCode(); break;
         }
     }
 
@@ -224,7 +224,7 @@ internal sealed class SignInCardView : IDisposable
             await _auth.SendEmailOtpAsync(target);
             _busy = false;
             _codeRejected = false;
-            _stage = SignInStage.EnterCode;
+            _stage = SignInStage.Code;
             // The pending target is set before PendingCodeChanged fires, so a handler reading
             // HasPendingCode already sees true and can keep the window open.
             _pendingCodeEmail = target;
@@ -614,7 +614,7 @@ internal sealed class SignInCardView : IDisposable
         // Switching accounts also erases the remembered email, so the next show opens on the cold
         // card rather than the returning-user card.
         _applySettings(_getSettings() with { LastSignInEmail = null });
-        _stage = SignInStage.ColdStart;
+        _stage = SignInStage.EmailCold;
         _email = "";
         _statusText = "";
         _codeRejected = false;
@@ -625,7 +625,7 @@ internal sealed class SignInCardView : IDisposable
     /// there while the code stage is live.</summary>
     public void FocusCodeEntry()
     {
-        if (_stage == SignInStage.EnterCode)
+        if (_stage == SignInStage.Code)
         {
             _lastFocusAttemptForTesting = _hiddenCode?.Focus();
         }
@@ -653,7 +653,7 @@ internal sealed class SignInCardView : IDisposable
     {
         _pendingCodeEmail = email;
         _email = email;
-        _stage = SignInStage.EnterCode;
+        _stage = SignInStage.Code;
         _resendReadyAt = resendReadyAt;
         PendingCodeChanged?.Invoke();
         Render();

@@ -157,7 +157,7 @@ internal sealed class VocabularySectionView : IHubSection, IDisposable
         VocabularyError.TooManyWords => $"Too many words — max {4} words",
         VocabularyError.Duplicate => "Already in your vocabulary",
         VocabularyError.CapReached => null, // cap card handles at Free cap.
-        VocabularyError.NetworkFailure => "Couldn't reach the server. Try again.",
+        VocabularyError.Network => "Couldn't reach the server. Try again.",
         _ => null,
     };
 
