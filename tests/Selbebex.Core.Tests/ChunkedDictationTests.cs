@@ -70,7 +70,7 @@ public class ChunkedDictationTests
         await Task.Delay(50);
         recorder.Emit(1, CutReason.Pause);
         // The stop signal from the manager ends the recording without a hotkey.
-        for (var i = 0; i < 100 && flow.Phase == FlowPhase.Recording; i++) await Task.Delay(10);
+        for (var i = 0; i < 500 && flow.DictationTaskForTesting is null; i++) await Task.Delay(10);
         await flow.DictationTaskForTesting;
 
         Assert.Equal(expected.Split('|'), events);

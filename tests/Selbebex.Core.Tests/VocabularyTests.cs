@@ -80,11 +80,12 @@ public class VocabularyTests
     [Fact]
     public async Task A_list_that_arrives_after_sign_out_is_dropped()
     {
+        var requested = new TaskCompletionSource();
         var reply = new TaskCompletionSource<HttpResponseMessage>();
-        var (store, _) = Wire((_, _) => reply.Task.Result);
+        var (store, _) = Wire((_, _) => { requested.TrySetResult(); return reply.Task.Result; });
 
         var load = Task.Run(store.RefreshOnceIfNeededAsync);
-        await Task.Delay(50);
+        await requested.Task;
         store.Clear();
         reply.SetResult(Server(new HttpRequestMessage(HttpMethod.Get, "http://api.test/v1/vocabulary"), ""));
         await load;
