@@ -71,7 +71,7 @@ public class ChunkedDictationTests
         recorder.Emit(1, CutReason.Pause);
         // The stop signal from the manager ends the recording without a hotkey.
         for (var i = 0; i < 500 && flow.DictationTaskForTesting is null; i++) await Task.Delay(10);
-        await flow.DictationTaskForTesting;
+        await flow.DictationTaskForTesting!;
 
         Assert.Equal(expected.Split('|'), events);
     }
