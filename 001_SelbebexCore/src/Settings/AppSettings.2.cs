@@ -10,6 +10,9 @@ public enum OutputMode
     Translation
 }
 
+/// <summary>
+/// Toggle uses the toggle hotkey; Hold uses the hold hotkey.
+/// </summary>
 public enum RecordingMode { Toggle, Hold }
 
 public enum Tone { Preserve, Casual, Neutral, Formal }
