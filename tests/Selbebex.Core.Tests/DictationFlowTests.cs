@@ -17,10 +17,10 @@ public class DictationFlowTests
     }
 
     private static Run Wire(float peak, AppSettings settings, Func<HttpRequestMessage, string, HttpResponseMessage> server,
-        MeEntitlements? entitlements = null, Func<bool>? hasSession = null)
+        MeEntitlements? entitlements = null, Func<bool>? hasSession = null, string token = "t")
     {
         var run = new Run { Http = new FakeHttp(server) };
-        var tokens = new DevTokenSource("t");
+        var tokens = new DevTokenSource(token);
         var transcribe = new TranscribeClient(run.Http.Client(), FakeHttp.Base, tokens, deliveryBudget: TimeSpan.Zero);
         var process = new ProcessClient(run.Http.Client(), FakeHttp.Base, tokens);
         OutputMode Mode() => FeatureGate.EffectiveOutputMode(settings.OutputMode, entitlements);
@@ -114,10 +114,12 @@ public class DictationFlowTests
         Assert.Equal(["deliver:um hello world", "quota:2030-01-06"], run.Events);
     }
 
-    [Fact]
-    public async Task A_gone_session_on_transcribe_signs_out_instead_of_failing()
+    [Theory]
+    [InlineData("t")]  // a second 401 after the refresh: AuthError
+    [InlineData("")]   // no token left: MissingToken
+    public async Task A_gone_session_on_transcribe_signs_out_instead_of_failing(string token)
     {
-        var run = Wire(0.2f, new AppSettings(), (_, _) => FakeHttp.Json(401, "{}"));
+        var run = Wire(0.2f, new AppSettings(), (_, _) => FakeHttp.Json(401, "{}"), token: token);
 
         await Take(run.Flow);
 
