@@ -204,11 +204,12 @@ internal sealed class TrayShell : IDisposable
             var reset = resetsAt is { } d ? $" Resets {d.ToLocalTime():g}." : "";
             Notify($"Weekly word quota reached.{reset}", NoticeSeverity.Warning, 6, NoticeMotion.QuotaDance);
         };
-        // 401 on the data plane: the session is gone — clear the account state and ask for a new sign-in.
+        // 401 on the data plane: the session is gone — end it, clear the account state and ask for a new sign-in.
         _coordinator.OnSessionSignedOut = () =>
         {
             // The vocabulary is cleared together with the account state, so no list from the
             // expired session carries over to the next sign-in.
+            _auth?.SignOut();
             _account.Clear();
             _vocab.Clear();
             UpdateAuthUi();
@@ -308,8 +309,9 @@ internal sealed class TrayShell : IDisposable
         UpdateAuthUi();
         UpdateDictateUi();
         UpdateModeChecks();
-        // A restored session confirms the account on launch; skipped without a usable session.
-        if (clients.HasUsableSession()) _ = _account.RefreshAsync();
+        // A restored session confirms the account and loads its vocabulary on launch; skipped
+        // without a usable session.
+        if (clients.HasUsableSession()) { _ = _account.RefreshAsync(); _ = _vocab.RefreshOnceIfNeededAsync(); }
         _log.Line($"tray ready; signedIn={_auth?.HasSession() ?? false} outputMode={_settings.OutputMode}");
 
         // First run shows the Companion's guided setup; a logon autostart never steals focus on
