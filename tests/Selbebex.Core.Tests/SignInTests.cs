@@ -105,6 +105,58 @@ public class SignInTests
     }
 
     [Fact]
+    public async Task A_refresh_with_no_session_fails_once_and_a_later_sign_in_refreshes()
+    {
+        var (auth, store, _) = Wire((_, _) => FakeHttp.Json(200, Session("a2", "r2")));
+
+        await Assert.ThrowsAsync<SignedOutException>(() => auth.RefreshTokenAsync());
+        store.Save(new StoredSession("a1", "r1", Now.AddMinutes(2).ToUnixTimeSeconds()));
+        await auth.RefreshTokenAsync();
+
+        Assert.Equal("r2", store.Load()!.RefreshToken);
+    }
+
+    [Fact]
+    public async Task A_sign_out_while_a_refresh_is_out_stays_signed_out()
+    {
+        using var requested = new ManualResetEventSlim();
+        using var answer = new ManualResetEventSlim();
+        var (auth, store, _) = Wire((_, _) =>
+        {
+            requested.Set();
+            answer.Wait();
+            return FakeHttp.Json(200, Session("a2", "r2"));
+        });
+        store.Save(new StoredSession("a1", "r1", Now.AddMinutes(2).ToUnixTimeSeconds()));
+
+        var refresh = Task.Run(auth.RefreshTokenAsync);
+        requested.Wait();
+        auth.SignOut();
+        answer.Set();
+        await refresh;
+
+        Assert.False(auth.HasSession());
+    }
+
+    [Fact]
+    public async Task A_sign_out_during_a_cold_load_is_not_undone_by_it()
+    {
+        var path = TempPath.New("session.dat");
+        new ProtectedSessionStore(path, new PlainProtector()).Save(new StoredSession("a1", "r1", 0));
+        using var reading = new ManualResetEventSlim();
+        using var finish = new ManualResetEventSlim();
+        var store = new ProtectedSessionStore(path, new PlainProtector(() => { reading.Set(); finish.Wait(); }));
+
+        var load = Task.Run(store.Load);
+        reading.Wait();
+        store.Delete();
+        finish.Set();
+
+        Assert.Null(await load);
+        Assert.False(store.HasSession());
+    }
+
+    [Fact]
     public void An_unreadable_session_file_counts_as_signed_out()
     {
         var path = TempPath.New("session.dat");

@@ -60,10 +60,11 @@ internal sealed class FakeHttp(Func<HttpRequestMessage, string, HttpResponseMess
     }
 }
 
-internal sealed class PlainProtector : IDataProtector
+/// Leaves the blob as it is; onUnprotect runs inside each read, to hold a load mid-way.
+internal sealed class PlainProtector(Action? onUnprotect = null) : IDataProtector
 {
     public byte[] Protect(byte[] plaintext) => plaintext;
-    public byte[] Unprotect(byte[] ciphertext) => ciphertext;
+    public byte[] Unprotect(byte[] ciphertext) { onUnprotect?.Invoke(); return ciphertext; }
 }
 
 internal static class TempPath

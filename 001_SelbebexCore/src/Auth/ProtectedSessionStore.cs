@@ -36,38 +36,43 @@ public sealed class ProtectedSessionStore : ISessionStore
         var loaded = LoadFromDisk();
         lock (_gate)
         {
-            _cached = loaded;
-            _cacheValid = true;
-        }
+            // A Save or Delete that finished while the file was being read holds the newer value.
+            if (!_cacheValid)
+            {
+                _cached = loaded;
+                _cacheValid = true;
+            }
 
-        return loaded;
+            return _cached;
+        }
     }
 
     public void Save(StoredSession session)
     {
-        try
-        {
-            // GetFullPath makes sure a bare file name still has a directory, so the non-null
-            // assertion holds.
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-            var json = JsonSerializer.SerializeToUtf8Bytes(session);
-            var blob = _protector.Protect(json);
-
-            // The fixed temp name means two concurrent Saves can overwrite each other's temp file.
-            var tmp = _path + ".tmp";
-            File.WriteAllBytes(tmp, blob);
-            File.Move(tmp, _path, overwrite: true);
-        }
-        catch (Exception e)
-        {
-            // only the exception type is surfaced, so the message never carries a token value
-            throw new SessionStoreException($"session save failed: {e.GetType().Name}", e);
-        }
-
-        // The cache is updated only after the move succeeds, so a failed save leaves the previous
-        // cached value in place.
+        // Saves hold the gate, so two of them never share the temp file and the cache keeps the
+        // value that reached the disk last.
         lock (_gate)
         {
+            try
+            {
+                // GetFullPath makes sure a bare file name still has a directory, so the non-null
+                // assertion holds.
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
+                var json = JsonSerializer.SerializeToUtf8Bytes(session);
+                var blob = _protector.Protect(json);
+
+                var tmp = _path + ".tmp";
+                File.WriteAllBytes(tmp, blob);
+                File.Move(tmp, _path, overwrite: true);
+            }
+            catch (Exception e)
+            {
+                // only the exception type is surfaced, so the message never carries a token value
+                throw new SessionStoreException($"session save failed: {e.GetType().Name}", e);
+            }
+
+            // The cache is updated only after the move succeeds, so a failed save leaves the previous
+            // cached value in place.
             _cached = session;
             _cacheValid = true;
         }

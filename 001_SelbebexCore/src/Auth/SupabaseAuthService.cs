@@ -60,7 +60,11 @@ public sealed class SupabaseAuthService
 
     /// -------------------- sign out --------------------
 
-    public void SignOut() => _store.Delete();
+    // Under the refresh gate, so a refresh that is still out cannot save its tokens after it.
+    public void SignOut()
+    {
+        lock (_refreshGate) _store.Delete();
+    }
 
     /// -------------------- token supply --------------------
 
@@ -140,6 +144,9 @@ public sealed class SupabaseAuthService
 
     private async Task RunRefreshAndClearAsync()
     {
+        // Yield first, so even a refresh that fails or finishes at once has been stored in the slot
+        // before the finally below clears it.
+        await Task.Yield();
         try
         {
             await PerformRefreshAsync().ConfigureAwait(false);
@@ -198,7 +205,13 @@ public sealed class SupabaseAuthService
                 {
                     // Only SessionStoreException is converted here. Any other exception from Save
                     // propagates unchanged.
-                    _store.Save(fresh);
+                    lock (_refreshGate)
+                    {
+                        // A sign-out (or another sign-in) while the request was out wins: these
+                        // tokens belong to a session that is no longer stored.
+                        if (_store.Load()?.RefreshToken != stored.RefreshToken) return;
+                        _store.Save(fresh);
+                    }
                 }
                 catch (SessionStoreException)
                 {

@@ -203,7 +203,7 @@ public sealed class RecordingFlowCoordinator
         // The output mode is latched at start, so changing settings mid-take does not alter how
         // this take is processed.
         _latchedMode = _outputModeProvider();
-        _speakingSamples.Clear();
+        lock (_speakingSamples) _speakingSamples.Clear();
         // A new token source per dictation; the cancel hotkey reaches only the current take's
         // requests.
         _dictationCts = new CancellationTokenSource();
@@ -271,9 +271,9 @@ public sealed class RecordingFlowCoordinator
 
     private void HandleStopSignal(StopSignal signal)
     {
-        // Phase is read without a lock; the first-wins rule assumes stop signals from the hotkey,
-        // the manager callbacks and the watchdog do not interleave between this read and the phase
-        // flip in StopRecordingAndProcess.
+        // Phase is read without a lock; when stop signals from the hotkey, the manager callbacks and
+        // the watchdog interleave here, StopRecordingAndProcess lets only the one that takes the
+        // session through.
         var applied = Phase == FlowPhase.Recording;
         _log?.Invoke($"flow_stop_signal signal={signal} phase={Phase} applied={applied}");
         if (applied)
@@ -287,29 +287,30 @@ public sealed class RecordingFlowCoordinator
     private void StopRecordingAndProcess()
     {
         if (Phase != FlowPhase.Recording) return;
+        // The session is per-dictation; taking it atomically makes the first stop signal the only one.
+        var session = Interlocked.Exchange(ref _session, null);
+        if (session is null) return;
 
         StopWatchdog();
         SetPhase(FlowPhase.Processing);
-        var session = _session;
-        _session = null;   // the session is per-dictation
         // The session is nulled before the release task starts, so the watchdog's density check,
         // which requires a live session, stops sampling this take at once.
-        _dictationTask = RunReleaseAsync(session!, _dictationId, _latchedMode, _dictationCts!.Token);
+        _dictationTask = RunReleaseAsync(session, _dictationId, _latchedMode, _dictationCts!.Token);
     }
 
     /// Cancel discards the take: signal stop, drain, no delivery, back to Idle.
     private void CancelRecording()
     {
         if (Phase != FlowPhase.Recording) return;
+        var session = Interlocked.Exchange(ref _session, null);
+        if (session is null) return;
 
         StopWatchdog();
         CancelManager();
         // Cancel passes through Processing so the record hotkey is dead input while the session
         // drains; DiscardAsync then returns to Idle.
         SetPhase(FlowPhase.Processing);
-        var session = _session;
-        _session = null;
-        _dictationTask = DiscardAsync(session!);
+        _dictationTask = DiscardAsync(session);
     }
 
     private void CancelManager()
@@ -366,25 +367,32 @@ public sealed class RecordingFlowCoordinator
     /// stops. Any speech beyond the floor anywhere in the window keeps it alive.
     private void EvaluateSpeechDensity()
     {
-        if (Phase != FlowPhase.Recording || _session is null) return;
+        var session = _session;
+        if (Phase != FlowPhase.Recording || session is null) return;
 
-        _speakingSamples.Add(_session.IsSpeaking);
-        // The window holds noSpeechWindow divided by the tick, rounded and at least 1; with the
-        // defaults 300 s / 5 s that is 60 samples, so the take stops after a full 60 ticks hold at
-        // most 2 speaking samples.
-        var windowCount = Math.Max(
-            1,
-            (int)Math.Round(_noSpeechWindow.TotalSeconds / _silenceWatchdogTick.TotalSeconds));
-        if (_speakingSamples.Count > windowCount)
+        int speakingHits;
+        // The hotkey thread clears the samples when it stops the take, so the window is read and
+        // written under its own lock.
+        lock (_speakingSamples)
         {
-            // Trims the oldest samples so the list never exceeds the window; a tick larger than
-            // the window gives a one-sample window.
-            _speakingSamples.RemoveRange(0, _speakingSamples.Count - windowCount);
+            _speakingSamples.Add(session.IsSpeaking);
+            // The window holds noSpeechWindow divided by the tick, rounded and at least 1; with the
+            // defaults 300 s / 5 s that is 60 samples, so the take stops after a full 60 ticks hold at
+            // most 2 speaking samples.
+            var windowCount = Math.Max(
+                1,
+                (int)Math.Round(_noSpeechWindow.TotalSeconds / _silenceWatchdogTick.TotalSeconds));
+            if (_speakingSamples.Count > windowCount)
+            {
+                // Trims the oldest samples so the list never exceeds the window; a tick larger than
+                // the window gives a one-sample window.
+                _speakingSamples.RemoveRange(0, _speakingSamples.Count - windowCount);
+            }
+
+            if (_speakingSamples.Count != windowCount) return;   // window not full yet
+
+            speakingHits = _speakingSamples.Count(sample => sample);
         }
-
-        if (_speakingSamples.Count != windowCount) return;   // window not full yet
-
-        var speakingHits = _speakingSamples.Count(sample => sample);
         if (speakingHits > _speakingSampleFloor) return;   // more than the floor: speech still present
 
         HandleStopSignal(StopSignal.LowSpeechDensity);
@@ -396,7 +404,7 @@ public sealed class RecordingFlowCoordinator
         _watchdogCts = null;
         // Clearing the samples here means a new take always starts with an empty window and cannot
         // inherit silence counted in a previous one.
-        _speakingSamples.Clear();
+        lock (_speakingSamples) _speakingSamples.Clear();
     }
 
     // ---- Release path: stop → silence gate → encode → upload → process → deliver ----
