@@ -133,9 +133,9 @@ internal sealed class AudioRecorder : IDisposable
 
     private void OnDataAvailable(object? sender, WaveInEventArgs e)
     {
-        // The buffer is null once StopAsync has detached it, so late callbacks after stop are
-        // ignored.
-        if (_buffer is null || e.BytesRecorded == 0) return;
+        // The buffer is null once StopAsync has detached it, and a late callback of a capture that
+        // is no longer the current one is ignored, so it never writes into a newer take.
+        if (!ReferenceEquals(sender, _capture) || _buffer is null || e.BytesRecorded == 0) return;
 
         try { _buffer.Write(e.Buffer, 0, e.BytesRecorded); }
         catch (Exception ex) { Log.Warn("Buffer write failed: {0}", ex.Message); return; }

@@ -14,18 +14,20 @@ public static class RelativeTime
         if (delta < TimeSpan.Zero) delta = TimeSpan.Zero;
 
         if (delta.TotalSeconds < 45) return "just now";
-        if (delta.TotalMinutes < 60)
+        // Each unit ends where its rounded count would reach the next unit, so 59.7 minutes is
+        // "1h ago", not "60m ago".
+        if (delta.TotalMinutes < 59.5)
         {
             // Minutes round to nearest: 100 seconds is about 1.67 minutes, shown as "2m ago".
             var m = Math.Max(1, (int)Math.Round(delta.TotalMinutes));
             return $"{m}m ago";
         }
-        if (delta.TotalHours < 24)
+        if (delta.TotalHours < 23.5)
         {
             var h = (int)Math.Round(delta.TotalHours);
             return $"{h}h ago";
         }
-        if (delta.TotalDays < 7)
+        if (delta.TotalDays < 6.5)
         {
             var d = (int)Math.Round(delta.TotalDays);
             return $"{d}d ago";
@@ -33,7 +35,7 @@ public static class RelativeTime
         if (delta.TotalDays < 365)
         {
             // Weeks truncate instead of rounding: 10 days is "1w ago" and 364 days is "52w ago".
-            var w = (int)(delta.TotalDays / 7d);
+            var w = Math.Max(1, (int)(delta.TotalDays / 7d));
             return $"{w}w ago";
         }
         // Years also truncate, so 729 days is still "1y ago".

@@ -103,9 +103,10 @@ public sealed class RecordingSession
         try { mixFormat = WasapiRecorder.Describe(device.AudioClient.MixFormat); }
         catch { mixFormat = "<unavailable>"; }
 
+        WasapiCapture? capture = null;
         try
         {
-            var capture = new WasapiCapture(device);
+            capture = new WasapiCapture(device);
             var buffered = new BufferedWaveProvider(capture.WaveFormat)
             {
                 BufferDuration = TimeSpan.FromMinutes(5),
@@ -135,8 +136,9 @@ public sealed class RecordingSession
         }
         catch (Exception ex)
         {
-            // The device is owned by the session only on success; on this path no session holds
-            // it, so it is released here.
+            // The device and the capture are owned by the session only on success; on this path no
+            // session holds them, so they are released here.
+            capture?.Dispose();
             device.Dispose();
             return new RecordingSession(targetSampleRate, deviceName, mixFormat,
                 ex.GetType().Name + ": " + ex.Message, null, null, null, null, null, log);

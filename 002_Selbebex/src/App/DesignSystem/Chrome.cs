@@ -106,8 +106,9 @@ internal static class Chrome
 
         // Keying the resource by type makes it an implicit style. Every ScrollBar below this
         // viewer that has no explicit style picks it up, including bars inside nested
-        // ScrollViewers.
-        sv.Resources[typeof(ScrollBar)] = ThinScrollBarStyle;   // thin overlay for every nested bar
+        // ScrollViewers. The thin style is vertical only, so a viewer that scrolls sideways keeps
+        // the system bars.
+        if (!horizontal) sv.Resources[typeof(ScrollBar)] = ThinScrollBarStyle;   // thin overlay for every nested bar
         return sv;
     }
 

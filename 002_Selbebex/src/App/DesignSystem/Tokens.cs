@@ -264,17 +264,17 @@ internal static class Tokens
         public const string FontResourceBase = "pack://application:,,,/";
         public const string FontResourceFolder = "./Resources/Fonts/";
 
-        static TypeFace()
-        {
-            _ = PackUriHelper.UriSchemePack;
-        }
-
         /// <summary>
         /// Gives a family such as "./Resources/Fonts/#Bricolage Grotesque" resolved against the
         /// application's pack root. The part after '#' must match the font's internal family name.
         /// </summary>
         static FontFamily Embedded(string family)
-            => new FontFamily(new System.Uri(FontResourceBase), FontResourceFolder + "#" + family);
+        {
+            // Field initialisers run before a static constructor would, so the pack scheme is
+            // registered here, before the first pack URI is built.
+            _ = PackUriHelper.UriSchemePack;
+            return new FontFamily(new System.Uri(FontResourceBase), FontResourceFolder + "#" + family);
+        }
     }
 
     // -- HUD + motion ----------------------------------------------------

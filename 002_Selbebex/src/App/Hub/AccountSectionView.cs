@@ -254,6 +254,8 @@ internal sealed class AccountSectionView : IHubSection, IDisposable
 
     private void RenderGift()
     {
+        // The redeemer may raise Changed off the UI thread, as Render handles too.
+        if (!_root.Dispatcher.CheckAccess()) { _ = _root.Dispatcher.InvokeAsync(RenderGift); return; }
         var redeeming = _gift.State.Status == GiftStatus.Redeeming;
         _redeem.Content = redeeming ? "Redeeming…" : "Redeem";
         // The code is trimmed here, so a whitespace-only code such as "   " keeps Redeem disabled.

@@ -22,6 +22,9 @@ internal sealed class HotkeyCaptureControl
     private readonly Func<int, int, bool>? _rebindHold;
     private readonly Action<string>? _log;
     private bool _capturing;
+    // The window the key handlers were attached to; End detaches from it even after the host has
+    // left the window's tree.
+    private Window? _window;
     // What the arming was entered for. Decided once at Begin, not re-read per key.
     private bool _holdCapture;
     // Held mode: every modifier seen while armed, so a set that was built up and then
@@ -79,6 +82,7 @@ internal sealed class HotkeyCaptureControl
         _holdCapture = _holdMode?.Invoke() ?? false;
         _peakModifiers = 0;
         _heldSidedVks.Clear();
+        _window = window;
         window.PreviewKeyDown += OnKey;
         if (_holdCapture) window.PreviewKeyUp += OnKeyUp;
         _suspendGlobal?.Invoke();
@@ -97,7 +101,8 @@ internal sealed class HotkeyCaptureControl
     private void End()
     {
         _capturing = false;
-        var window = Window.GetWindow(_host);
+        var window = _window;
+        _window = null;
         if (window is not null)
         {
             window.PreviewKeyDown -= OnKey;

@@ -705,6 +705,8 @@ internal sealed class OnboardingCardView : IDisposable
 
     private void RenderDemoStep()
     {
+        // A demo upload that returns after Skip or a hide finds another step showing: leave it.
+        if (!_active || _step != OnboardingStep.Demo) return;
         _body.Children.Clear();
         _body.Children.Add(StepDots(OnboardingFlow.IndexOf(_step)));
         _body.Children.Add(Spacer(28));
@@ -854,8 +856,10 @@ internal sealed class OnboardingCardView : IDisposable
         _body.Children.Add(Spacer(12));
         _body.Children.Add(StepBody("Selbebex lives in your tray. Click the icon anytime, or press the shortcut to dictate."));
         _body.Children.Add(Spacer(18));
+        // The microphone reads connected only when this run's check heard it.
+        var micHeard = _micCheck?.State == MicCheckState.Heard;
         _body.Children.Add(SummaryList(
-            ("\uE720", "Microphone", "connected", true),
+            ("\uE720", "Microphone", micHeard ? "connected" : "not confirmed", micHeard),
             ("\uE765", "Shortcut", shortcutEcho, false)));
         _body.Children.Add(Spacer(22));
         var cta = Chrome.ObCta("Start dictating →");

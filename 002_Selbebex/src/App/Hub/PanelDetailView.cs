@@ -53,6 +53,8 @@ internal sealed class PanelDetailView
 
     public void Show(IHubSection section)
     {
+        // The section already open (or fading in) stays as it is: no second fade, no second OnShown.
+        if (IsOpen && ReferenceEquals(_current, section)) return;
         // Tell the outgoing section it is hidden — even when it is still fading out (e.g. switching
         // sections again mid-fade). This depends on `_current` and not `_shown`: `_shown` only updates
         // once the new content is applied, so during a cross-fade it still names the section being faded OUT.

@@ -364,10 +364,12 @@ internal sealed class SettingsSectionView : IHubSection, IDisposable
         try { _launchAtLogin.SetEnabled(enabled); }
         catch (Exception e)
         {
-            // The failure is written into the chord note. Amber sets it apart from capture errors,
-            // which use Rec.
+            // Render first, as it clears the chord note. The failure is then written into the
+            // chord note. Amber sets it apart from capture errors, which use Rec.
+            Render();
             _chordNote.Foreground = Brushes.Amber;
             _chordNote.Text = "Could not change the startup entry: " + e.Message;
+            return;
         }
         Render();
     }

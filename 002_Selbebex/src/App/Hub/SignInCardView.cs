@@ -346,6 +346,19 @@ internal sealed class SignInCardView : IDisposable
         // ever lands in the (6-char-capped) TextBox.
         _hiddenCode.PreviewTextInput += (_, e) =>
             e.Handled = !e.Text.All(char.IsDigit);
+        // The space key and a paste skip that filter: the space is refused, and a pasted code
+        // keeps only its digits.
+        _hiddenCode.PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key == System.Windows.Input.Key.Space) e.Handled = true;
+        };
+        DataObject.AddPastingHandler(_hiddenCode, (_, e) =>
+        {
+            var pasted = e.DataObject.GetData(DataFormats.UnicodeText) as string ?? "";
+            var digitsOnly = new string(pasted.Where(char.IsDigit).ToArray());
+            if (digitsOnly.Length == 0) e.CancelCommand();
+            else e.DataObject = new DataObject(DataFormats.UnicodeText, digitsOnly);
+        });
 
         // Paint only restyles the six boxes from the hidden TextBox text; it never changes that
         // text. The caret sits on the first empty box, so with "123" typed, box index 3 has the

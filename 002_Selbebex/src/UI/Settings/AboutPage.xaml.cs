@@ -35,7 +35,8 @@ namespace Selbebex.UI.Settings
                     // OnLoad reads the whole stream during EndInit, so the image does not depend
                     // on the resource stream afterward.
                     bmp.CacheOption = BitmapCacheOption.OnLoad;
-                    bmp.StreamSource = iconRes.Stream;
+                    using var iconStream = iconRes.Stream;
+                    bmp.StreamSource = iconStream;
                     bmp.EndInit();
                     AppImage.Source = bmp;
                 }

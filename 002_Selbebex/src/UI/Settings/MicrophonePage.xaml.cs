@@ -65,9 +65,8 @@ public partial class MicrophonePage : UserControl
                 // survives ID changes but not renames.
                 DeviceCombo.Items.Add(new ComboBoxItem { Content = label, Tag = d.FriendlyName });
             }
-            // If both lookups fail, both IDs are null and the note still reports that they point
-            // at the same device.
-            DefaultsNote.Text = commId == consoleId
+            // If both lookups fail, both IDs are null, which is no shared device.
+            DefaultsNote.Text = commId is not null && commId == consoleId
                 ? "Both Communications and Console default endpoints point at the same device."
                 : "Windows uses two separate audio defaults — “Communications” for voice apps, “Console” for everything else.";
         }

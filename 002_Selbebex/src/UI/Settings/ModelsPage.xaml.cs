@@ -17,6 +17,8 @@ public partial class ModelsPage : UserControl
     private readonly AppSettings _settings;
     private readonly SetupService _setup = new();
     private System.Threading.CancellationTokenSource? _activeDownloadCts;
+    // The progress bar of each model whose download is running; a rebuilt row takes its place.
+    private readonly Dictionary<string, ProgressBar> _downloadBars = new();
 
     public ModelsPage(AppSettings settings)
     {
@@ -209,19 +211,27 @@ public partial class ModelsPage : UserControl
                 Style = (Style)FindResource("AccentButton"),
                 Padding = new Thickness(14, 5, 14, 5),
             };
+            // A row rebuilt while its download runs keeps showing it, and offers no second one.
+            if (_downloadBars.ContainsKey(m.Id))
+            {
+                _downloadBars[m.Id] = bar;
+                bar.Visibility = Visibility.Visible;
+                dlBtn.IsEnabled = false;
+            }
             dlBtn.Click += async (_, _) =>
             {
                 dlBtn.IsEnabled = false;
                 bar.Visibility  = Visibility.Visible;
                 bar.Value       = 0;
+                _downloadBars[m.Id] = bar;
 
                 // Each click gets its own token source so an older download's finally block cannot
                 // clear a newer one.
                 var cts = new System.Threading.CancellationTokenSource();
                 _activeDownloadCts = cts;
-                // Progress<T> posts back to the UI thread it was created on, so the bar can be set
-                // directly; values are expected in 0..1 to match Maximum.
-                var progress = new Progress<double>(p => bar.Value = p);
+                // Progress<T> posts back to the UI thread it was created on, so the row's current
+                // bar can be set directly; values are expected in 0..1 to match Maximum.
+                var progress = new Progress<double>(p => { if (_downloadBars.TryGetValue(m.Id, out var b)) b.Value = p; });
                 try
                 {
                     bool ok = await _setup.DownloadModelAsync(m.Id, progress, cts.Token);
@@ -233,6 +243,7 @@ public partial class ModelsPage : UserControl
                     // Clear the shared field only if it still points at this download; a later
                     // download may have replaced it.
                     if (ReferenceEquals(_activeDownloadCts, cts)) _activeDownloadCts = null;
+                    _downloadBars.Remove(m.Id);
                     dlBtn.IsEnabled = true;
                     // Refresh replaces this row, so the button and bar touched above are discarded
                     // afterwards.

@@ -30,6 +30,14 @@ internal static class WindowBackdrop
 
         // Mica behind the client area, and let it show by clearing the chrome fill.
         bool backdrop = TryApplyMica(hwnd);
+        if (backdrop)
+        {
+            // Mica shows only through a frame extended over the whole client area and a cleared
+            // composition background.
+            var margins = new Margins { Left = -1, Right = -1, Top = -1, Bottom = -1 };
+            DwmExtendFrameIntoClientArea(hwnd, ref margins);
+            HwndSource.FromHwnd(hwnd).CompositionTarget.BackgroundColor = System.Windows.Media.Colors.Transparent;
+        }
         // A transparent background lets Mica show through; without Mica fall back to the themed
         // base brush, or the system window brush if that resource is missing.
         window.Background = backdrop
@@ -59,6 +67,13 @@ internal static class WindowBackdrop
 
     [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
     private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int value, int size);
+
+    [DllImport("dwmapi.dll")]
+    private static extern int DwmExtendFrameIntoClientArea(IntPtr hwnd, ref Margins margins);
+
+    // The MARGINS struct: left, right, top, bottom widths; -1 on every side means the whole window.
+    [StructLayout(LayoutKind.Sequential)]
+    private struct Margins { public int Left, Right, Top, Bottom; }
 
     private const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
     private const int DWMWA_USE_IMMERSIVE_DARK_MODE_LEGACY = 19;
